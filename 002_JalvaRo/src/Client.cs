@@ -317,10 +317,7 @@ namespace JalvaRo
                     InvalidOperationException e = new("Please supply a valid event to call #Track.");
                     InternalLogger.LogError(InternalLogger.Flow.TRACKING, InternalLogger.ErrorType.INVALID_REQUIRED_PARAM, e, new InternalLogger.AnalyticsErrorDataApi(InternalLogger.ActionType.custom, "eventName"));
                     InternalClient.RaiseFailure(null, e);
-                    // The exception is rethrown into the catch below, which raises a second
-                    // failure wrapping it. Callers therefore see two Failed callbacks for an empty
-                    // event name, and the exception never reaches them.
-                    throw e;
+                    return;
                 }
 
                 var track = new Track(_config.VisitorId, eventName, properties);
@@ -343,7 +340,7 @@ namespace JalvaRo
                 string message = "Track Error: " + e.Message;
                 Exception trackError = new(message, e);
                 Logger.Error(message);
-                InternalLogger.LogError(InternalLogger.Flow.TRACKING, InternalLogger.ErrorType.GENERAL_ERROR, trackError, new InternalLogger.AnalyticsErrorDataApi(InternalLogger.ActionType.identify, null));
+                InternalLogger.LogError(InternalLogger.Flow.TRACKING, InternalLogger.ErrorType.GENERAL_ERROR, trackError, new InternalLogger.AnalyticsErrorDataApi(InternalLogger.ActionType.custom, null));
                 InternalClient.RaiseFailure(null, trackError);
             }
         }
@@ -738,7 +735,7 @@ namespace JalvaRo
                 {
                     // Both switches must be on. A missing remote configuration or client section
                     // counts as enabled, so events flow before the first fetch completes.
-                    return Client.Config.Enabled && (RemoteConfig.Configuration?.Client.Enabled ?? true);
+                    return Client.Config.Enabled && (RemoteConfig.Configuration?.Client?.Enabled ?? true);
                 }
             }
 
@@ -1042,7 +1039,7 @@ namespace JalvaRo
                             "veltefen('addListener', 'engagementPostRender', (result) => {";
 
                 // Console logging is added only at exactly INFO, not at more verbose levels.
-                if (Config.LogLevel == LogLevel.INFO)
+                if (Config.LogLevel == Logger.Level.INFO)
                 {
                     html += "console.log(\"engagementPostRender\");console.log(result);";
                 }
@@ -1050,7 +1047,7 @@ namespace JalvaRo
                 html += "window.HostObject.cefQuery('EngagementDrawn', JSON.stringify(result));});\n" +
                             "veltefen('addListener', 'engagementResize', (result) => {";
 
-                if (Config.LogLevel == LogLevel.INFO)
+                if (Config.LogLevel == Logger.Level.INFO)
                 {
                     html += "console.log(\"engagementResize\");console.log(result);";
                 }
@@ -1059,7 +1056,7 @@ namespace JalvaRo
 
                             "veltefen('addListener', 'engagementLinkClick', (result) => {";
 
-                if (Config.LogLevel == LogLevel.INFO)
+                if (Config.LogLevel == Logger.Level.INFO)
                 {
                     html += "console.log(\"engagementLinkClick\");console.log(result);";
                 }
@@ -1067,7 +1064,7 @@ namespace JalvaRo
                 html += "window.HostObject.cefQuery('EngagementLink', JSON.stringify(result));});\n" +
                             "veltefen('addListener', 'engagementClosed', () => {";
 
-                if (Config.LogLevel == LogLevel.INFO)
+                if (Config.LogLevel == Logger.Level.INFO)
                 {
                     html += "console.log(\"engagementCompletedClosed\");";
                 }
@@ -1078,7 +1075,7 @@ namespace JalvaRo
 
                         "window.veltefen('set', 'eventListener', 'SURVEY_CLOSED',() => {";
 
-                if (Config.LogLevel == LogLevel.INFO)
+                if (Config.LogLevel == Logger.Level.INFO)
                 {
                     html += "console.log(\"SURVEY_CLOSED\");";
                 }

@@ -1,5 +1,3 @@
-using Landaro;
-using JalvaRo.WinForm.Handler;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
@@ -77,7 +75,7 @@ namespace JalvaRo.WinForm
     /// elsewhere in Landaro source code. After loading, the engagement inside this window will inform this class
     /// how to either ajust the size or position of the window on the screen.
     /// </summary>
-    public class EngagementHandler : IEngagementBridge, IEngagementHandler
+    public class EngagementHandler : IEngagementBridge, EngagementBridge, IEngagementHandler
     {
         public EngagementsAvailable Handler { get; }
         internal OnInstanceClosed OnInstanceClosed { get; }
@@ -258,7 +256,10 @@ namespace JalvaRo.WinForm
                    
                     // Windows logical DPI baseline is 96; for example 144 DPI gives a factor of
                     // 1.5, so a 400 px width becomes 600 px. Y uses the same factor.
-                    DpiFactorX = ((double)refControl.DeviceDpi) / 96;
+                    using (var graphics = refControl.CreateGraphics())
+                    {
+                        DpiFactorX = graphics.DpiX / 96;
+                    }
                     DpiFactorY = DpiFactorX;
                     EventHandler trackOwner = (object sender, EventArgs args) =>
                     {

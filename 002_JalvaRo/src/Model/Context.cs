@@ -1,5 +1,4 @@
 using System;
-using JalvaRo.Exception;
 using Newtonsoft.Json;
 
 namespace JalvaRo.Model

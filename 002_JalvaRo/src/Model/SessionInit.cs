@@ -1,5 +1,3 @@
-using JalvaRo.Exceptions;
-using JalvaRo.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;

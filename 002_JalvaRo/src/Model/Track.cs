@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using JalvaRo.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;

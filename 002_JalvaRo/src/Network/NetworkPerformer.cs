@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using JalvaRo.Util;
 
 namespace JalvaRo.Network
 {

@@ -1,4 +1,3 @@
-using JalvaRo.Util;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading.Tasks;
 using JalvaRo.Model;
-using JalvaRo.Exception;
 using JalvaRo.Network;
 using JalvaRo.Configuration;
 using System.Linq;

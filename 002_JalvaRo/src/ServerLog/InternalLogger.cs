@@ -282,9 +282,8 @@ namespace JalvaRo.ServerLog
             internal bool ShouldSend()
             {
                 var probability = Client?.RemoteConfig?.Configuration?.ServerLog?.Probability ?? ServerLogConfig.ProbabilityDefault;
-                // Next(101) yields 0 to 100 inclusive. A probability of 0 never sends, and 50 lets
-                // through 50 of the 101 possible draws.
-                return _rand.Next(101) < probability;
+                // Next(100) yields 0 to 99. A probability of 0 never sends, and 100 always does.
+                return _rand.Next(100) < probability;
             }
 
             /// <summary>
@@ -365,8 +364,7 @@ namespace JalvaRo.ServerLog
                             var errorJson = JsonConvert.SerializeObject(ErrorData, APIConstants.JsonSettings);
                             // Re-entering LogError(type, message) rolls ShouldSend a second time
                             // and applies that path's own check for types already sent. With
-                            // probability 50, the chance of sending is about (50/101)², roughly
-                            // 0.25.
+                            // probability 50, the chance of sending is (50/100)², 0.25.
                             LogError(errorType, "ErrorData: " + errorJson + "\nmessage: " + exceptionSummary);
                         }
                     }
