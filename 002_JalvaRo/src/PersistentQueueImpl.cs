@@ -331,7 +331,8 @@ namespace JalvaRo
                     return;
                 }
                 _disposed = true;
-                if (TrimTransactionLogOnDispose)
+                // From DiskStorage's finalizer the streams may be closed already.
+                if (TrimTransactionLogOnDispose && _transactionLog.CanWrite)
                 {
                     TrimTransactionLog();
                 }
