@@ -109,6 +109,22 @@ namespace JalvaRo.Tests
         }
 
         [Fact]
+        public void EventsAreSentWithTheDefaultsWhenTheConfigurationLacksSections()
+        {
+            var settings = Settings();
+            settings["configuration"] = new JObject { ["batch"] = settings["configuration"]["batch"] };
+            using (var service = StartService(settings))
+            using (var client = Initialize(service))
+            {
+                client.Track("first");
+                client.Track("second");
+                client.Flush();
+
+                Assert.Equal(2, MessagesOfType(service, "custom").Length);
+            }
+        }
+
+        [Fact]
         public void DisposeSendsTheQueuedEvents()
         {
             using (var service = StartService())

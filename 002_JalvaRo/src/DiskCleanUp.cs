@@ -37,11 +37,6 @@ namespace JalvaRo
         {
             try
             {
-                // Requests need the remote configuration (its connection section).
-                while (_client.RemoteConfig?.Configuration == null)
-                {
-                    await Task.Delay(500, _stop.Token).ConfigureAwait(false);
-                }
                 foreach (var folder in Directory.GetDirectories(_directory, PXConstants.GPXCacheFileName + "*"))
                 {
                     if (_stop.IsCancellationRequested)
@@ -53,9 +48,6 @@ namespace JalvaRo
                         await SendLeftoverCacheAsync(folder).ConfigureAwait(false);
                     }
                 }
-            }
-            catch (OperationCanceledException)
-            {
             }
             catch (Exception e)
             {

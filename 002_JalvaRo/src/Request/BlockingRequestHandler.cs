@@ -96,13 +96,13 @@ namespace JalvaRo.Request
                             // An oversized body is replaced by the largest prefix of messages that
                             // fits. The remaining messages are not sent by this call, and the
                             // returned count covers only the prefix.
-                            if (requestData.Length > _client.RemoteConfig.Configuration.Connection.MaxRequestSizeBytes)
+                            if (requestData.Length > (_client.RemoteConfig.Configuration?.Connection?.MaxRequestSizeBytes ?? ConnectionConfig.MaxRequestSizeBytesDefault))
                             {
                                 var batchData = GetBatchWithinPayloadSizeLimit(batch, null, requestData);
                                 batch = batchData.First;
                                 requestData = batchData.Second;
 
-                                var maxRequestSizeInBytes = _client.RemoteConfig.Configuration.Connection != null
+                                var maxRequestSizeInBytes = _client.RemoteConfig.Configuration?.Connection != null
                                     ? _client.RemoteConfig.Configuration.Connection.MaxRequestSizeBytes
                                     : ConnectionConfig.MaxRequestSizeBytesDefault;
 
@@ -166,7 +166,7 @@ namespace JalvaRo.Request
 
                                 var requestData = Encoding.UTF8.GetBytes(jsonBody);
 
-                                var maxRequestSizeInBytes = _client.RemoteConfig.Configuration.Connection != null
+                                var maxRequestSizeInBytes = _client.RemoteConfig.Configuration?.Connection != null
                                 ? _client.RemoteConfig.Configuration.Connection.MaxRequestSizeBytes
                                 : ConnectionConfig.MaxRequestSizeBytesDefault;
 
@@ -313,7 +313,7 @@ namespace JalvaRo.Request
             var validData = data;
             int dataLength = data.Length;
 
-            while (validBatch.batch.Count > 1 && dataLength > _client.RemoteConfig.Configuration.Connection.MaxRequestSizeBytes)
+            while (validBatch.batch.Count > 1 && dataLength > (_client.RemoteConfig.Configuration?.Connection?.MaxRequestSizeBytes ?? ConnectionConfig.MaxRequestSizeBytesDefault))
             {
                 // Only prefixes are taken, so message order is kept.
                 validBatch = new Batch(_client.WriteKey, validBatch.batch.Take(validBatch.batch.Count / 2).ToList());
@@ -341,7 +341,7 @@ namespace JalvaRo.Request
                 var chunkedDataLength = chunkedData.Length;
                 // Strict less-than, so a probe body exactly at the limit is rejected. The halving
                 // loop accepts a body of that size.
-                if(chunkedDataLength < _client.RemoteConfig.Configuration.Connection.MaxRequestSizeBytes)
+                if(chunkedDataLength < (_client.RemoteConfig.Configuration?.Connection?.MaxRequestSizeBytes ?? ConnectionConfig.MaxRequestSizeBytesDefault))
                 {
                     validBatch = chunkedBatch;
                     validData = chunkedData;
