@@ -496,7 +496,10 @@ namespace JalvaRo.WinForm
                     {
                         try
                         {
-                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link) { UseShellExecute = true });
+                            // Mono cannot shell-execute a URL, so on Unix the desktop's opener is run.
+                            System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                                ? new System.Diagnostics.ProcessStartInfo("xdg-open", $"\"{link}\"")
+                                : new System.Diagnostics.ProcessStartInfo(link) { UseShellExecute = true });
                             var props = new Dictionary<string, object>
                             {
                                 {"link", link }
@@ -530,9 +533,8 @@ namespace JalvaRo.WinForm
                     Logger.Debug("Error handling action: " + e.Message);
                 }
             };
-            // Assumes presentationBehavior is already set; if a message arrives before launch has
-            // run, this throws a NullReferenceException.
-            if (presentationBehavior.ReferenceControl.InvokeRequired)
+            // Before any launch there is no reference control, and the action runs here.
+            if (presentationBehavior?.ReferenceControl?.InvokeRequired == true)
             {
                 presentationBehavior.ReferenceControl.Invoke(safeAction, new object[] { action });
             }
