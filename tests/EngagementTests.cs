@@ -172,7 +172,6 @@ namespace JalvaRo.Tests
             Directory.CreateDirectory(bin);
             string opened = Path.Combine(bin, "opened");
             File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + opened + "\"\n");
-            File.SetAttributes(Path.Combine(bin, "xdg-open"), FileAttributes.Normal);
             System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
