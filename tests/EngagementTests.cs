@@ -94,12 +94,13 @@ namespace JalvaRo.Tests
         private Rectangle ReferenceOnScreen(Control reference) => _ui.Run(() => reference.RectangleToScreen(reference.ClientRectangle));
 
         [Fact]
-        public void ADialogOpensOverTheFormAtItsDrawnSizeCentredOrAtTheTopLeft()
+        public void ADialogOpensOverTheFormAtItsDrawnSizeCentredAtTheTopLeftOrAtAnOffset()
         {
             var engagements = new JArray
             {
                 Engagement("centred", "show_centred", new JObject { ["viewType"] = "DIALOG" }),
                 Engagement("top-left", "show_top_left", new JObject { ["viewType"] = "DIALOG", ["vPosition"] = "TOP", ["hPosition"] = "LEFT" }),
+                Engagement("offset", "show_offset", new JObject { ["viewType"] = "DIALOG", ["vPosition"] = 40, ["hPosition"] = 30 }),
             };
             using (var service = StartService(engagements: engagements))
             using (var client = Start(service, _ui.MainForm))
@@ -120,6 +121,12 @@ namespace JalvaRo.Tests
                 browserForm = Show(client, "show_top_left");
 
                 Assert.Equal(reference.Location, _ui.Run(() => browserForm.Location));
+
+                _handler.cefQuery(EngagementHandler.EngagementClosed);
+                WaitUntilNoBrowserForm();
+                browserForm = Show(client, "show_offset");
+
+                Assert.Equal(new Point(reference.X + (int)(30 * DpiFactor), reference.Y + (int)(40 * DpiFactor)), _ui.Run(() => browserForm.Location));
             }
         }
 

@@ -17,6 +17,8 @@ namespace JalvaRo.Tests
             var shown = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
+                // As a host app may, the builder's extensions are first used before any form exists.
+                new Config.Builder().SetRenderContainer(null);
                 MainForm = new Form
                 {
                     Text = "Host",

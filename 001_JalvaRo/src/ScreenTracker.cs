@@ -80,6 +80,9 @@ namespace JalvaRo
         ScreenTracker()
         {
             TrackedForm = FindActiveForm();
+            // A form opened after Start, or after the tracked one closed with none left, is picked
+            // up once the UI thread goes idle.
+            Application.Idle += (sender, e) => TrackedForm = TrackedForm ?? FindActiveForm();
         }
 
         Form FindActiveForm()

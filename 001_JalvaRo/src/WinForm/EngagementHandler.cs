@@ -621,9 +621,9 @@ namespace JalvaRo.WinForm
                 else
                 {
                     // An int position means no position was given (the default 0) and maps to
-                    // centre; a JSON number arrives as a long, so it reaches the string cast.
-                    var vPosition = (string)(contentSettings.vPosition is int ? VPositionCenter : contentSettings.vPosition);
-                    var hPosition = (string)(contentSettings.hPosition is int ? HPositionCenter : contentSettings.hPosition);
+                    // centre; a JSON number arrives as a long or double and becomes its string.
+                    var vPosition = contentSettings.vPosition is int ? VPositionCenter : System.Convert.ToString(contentSettings.vPosition);
+                    var hPosition = contentSettings.hPosition is int ? HPositionCenter : System.Convert.ToString(contentSettings.hPosition);
                     if (vPosition != VPositionBottom
                         && vPosition != VPositionCenter
                         && vPosition != VPositionTop)
