@@ -50,7 +50,6 @@ namespace JalvaRo.Example
                 {
                     client.Track(name);
                 }
-                client.Flush();
             };
             mainForm.FormClosed += (sender, e) => client?.Dispose();
             Application.Run(mainForm);
