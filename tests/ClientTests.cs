@@ -105,6 +105,39 @@ namespace JalvaRo.Tests
                 Assert.Equal(5, (int)context["seats"]);
                 Assert.Null(context["beta"]);
             }
+
+            var track = new Track(null, "renamed");
+            track.GlobalContext = new Dictionary<string, object> { { "plan", "gold" } };
+            track.GlobalContext = new Dictionary<string, object> { { "plan", "silver" } };
+            Assert.Equal("silver", track.GlobalContext["plan"]);
+        }
+
+        [Fact]
+        public void LocalDatesAreSentAsUtc()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var local = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Local);
+                using (var service = StartService())
+                using (var client = Initialize(service))
+                {
+                    client.SetContext("renewal", local);
+                    client.Identify(new User("user-1") { SignUpDate = local });
+                    client.Flush();
+
+                    var identify = MessagesOfType(service, "identify").Single();
+                    Assert.Equal(new DateTime(2026, 3, 1, 6, 30, 0), (DateTime)identify["payload"]["user"]["signUpDate"]);
+                    Assert.Equal(new DateTime(2026, 3, 1, 6, 30, 0), (DateTime)identify["payload"]["globalContext"]["renewal"]);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

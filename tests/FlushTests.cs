@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using static JalvaRo.Tests.Helpers;
 
@@ -59,6 +60,30 @@ namespace JalvaRo.Tests
                 Assert.True(client.AreEventsCached());
                 Assert.True(client.HasPendingEvents());
                 Assert.Empty(service.Messages);
+            }
+        }
+
+        [Fact]
+        public void AnAnswerOtherThanOkOrAnErrorFailsTheEventsOnceAndKeepsThemCached()
+        {
+            int port = FreePort();
+            using (var tracker = new RawHttpServer(204, "127.0.0.2", port))
+            {
+                var settings = Settings();
+                settings["configuration"]["connection"]["proxyOverride"] = "http://127.0.0.2";
+                using (var service = StartService(settings, port: port))
+                using (var client = Initialize(service))
+                {
+                    var failed = new List<string>();
+                    client.Failed += (action, e) => failed.Add(((Model.Track)action).EventName);
+
+                    client.Track("first");
+                    Assert.True(Task.Run(() => client.Flush()).Wait(10000), "The flush did not end");
+
+                    Assert.Equal(new[] { "first" }, failed);
+                    Assert.True(client.AreEventsCached());
+                    Assert.Single(tracker.Heads);
+                }
             }
         }
 

@@ -700,8 +700,10 @@ namespace JalvaRo
             {
                 this.Client = client;
                 JsonSettings = new JsonSerializerSettings();
-                // Use a nonstandard format that gets parsed by server
+                // Use a nonstandard format that gets parsed by server; local times are turned to UTC
+                // to match its Z.
                 JsonSettings.DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ";
+                JsonSettings.DateTimeZoneHandling = DateTimeZoneHandling.Utc;
                 Monitor = new EngagementMonitor();
                 Monitor.OnEngagementEvent += client.ReportEngagementEvent;
             }

@@ -87,9 +87,10 @@ namespace JalvaRo
                     return 0;
                 }
                 // Builds a new list. Skipping past the end yields an empty list rather than
-                // throwing.
+                // throwing, and only the actions there were count as removed.
+                int removed = Math.Min(ToBeRemovedCount, Count);
                 this._actionsQueue = _actionsQueue.Skip(ToBeRemovedCount).ToList();
-                return ToBeRemovedCount;
+                return removed;
             }
             catch (Exception e)
             {
@@ -116,6 +117,10 @@ namespace JalvaRo
             }
 
             _actionsQueue = null;
+            if (disposing)
+            {
+                cacheLock.Dispose();
+            }
 
             isDisposed = true;
         }

@@ -41,9 +41,17 @@ namespace JalvaRo
                         if (i == 0)
                         {
                             Logger.Warn($"Unable to create disk queue at \"{path}\", clearing and retrying. Error:\"{e.Message}\"");
-                            if (Directory.Exists(path))
+                            try
                             {
-                                Directory.Delete(path, true);
+                                if (Directory.Exists(path))
+                                {
+                                    Directory.Delete(path, true);
+                                }
+                            }
+                            catch (Exception deleteError)
+                            {
+                                // Creation is still retried once, and a failure of that is reported below.
+                                Logger.Warn($"Unable to clear \"{path}\". Error:\"{deleteError.Message}\"");
                             }
                         }
                         else

@@ -63,10 +63,10 @@ namespace JalvaRo.Configuration
         private int? RetryMaxInternal { get; set; }
         public int RetryMax => Math.Max(RetryMaxLB, Math.Min(RetryMaxUB, RetryMaxInternal ?? RetryMaxDefault));
         [JsonProperty(PropertyName = "retryFactor")]
-        private byte? RetryFactorInternal { get; set; }
+        private int? RetryFactorInternal { get; set; }
         /// <summary>
-        /// The server value is read as a byte, then clamped to 2 to 16, so the cast back to byte
-        /// cannot overflow.
+        /// The server value is read as an int, then clamped to 2 to 16, so the cast to byte cannot
+        /// overflow.
         /// </summary>
         public byte RetryFactor => (byte)Math.Max(RetryFactorLB, Math.Min(RetryFactorUB, RetryFactorInternal ?? RetryFactorDefault));
         [JsonProperty(PropertyName = "maxRequestSizeBytes")]

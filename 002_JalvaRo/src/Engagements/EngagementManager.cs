@@ -175,8 +175,8 @@ namespace JalvaRo.Engagements
         }
 
         /// <summary>
-        /// Query values are concatenated without escaping, so values containing '&amp;' or '='
-        /// change the query shape.
+        /// The leading values are concatenated without escaping; those added through
+        /// AddQueryParam(string) are escaped.
         /// </summary>
         private Uri GetUri()
         {
@@ -193,7 +193,8 @@ namespace JalvaRo.Engagements
             {
                 globalContextSerialized = Newtonsoft.Json.JsonConvert.SerializeObject(globalContext, new Newtonsoft.Json.JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ"
+                    DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ",
+                    DateTimeZoneHandling = Newtonsoft.Json.DateTimeZoneHandling.Utc
                 });
             }
 
@@ -246,7 +247,7 @@ namespace JalvaRo.Engagements
         private string AddQueryParam(string key, string value)
         {
             if (!string.IsNullOrEmpty(value))
-                return "&" + key + "=" + value;
+                return "&" + key + "=" + Uri.EscapeDataString(value);
             return string.Empty;
         }
     }

@@ -94,7 +94,7 @@ namespace JalvaRo.Model
 
         /// <summary>
         /// An empty key is ignored. A null value removes the key, and an empty payload becomes null
-        /// so "payload" is omitted. Add throws if the key is already present.
+        /// so "payload" is omitted. A key already present takes the new value.
         /// </summary>
         internal void AddPayloadProperty(string key, object value)
         {
@@ -110,7 +110,7 @@ namespace JalvaRo.Model
                 {
                     if (EventPayload == null)
                         EventPayload = new Dictionary<string, object>();
-                    EventPayload.Add(key, value);
+                    EventPayload[key] = value;
                 }
             }
         }

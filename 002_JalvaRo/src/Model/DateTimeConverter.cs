@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
@@ -11,11 +12,12 @@ namespace JalvaRo.Model
     {
         /// <summary>
         /// Millisecond precision with a literal Z. The format itself does not convert the value to
-        /// UTC.
+        /// UTC, so a local value is turned to UTC first; one read back is taken as UTC.
         /// </summary>
         public DateTimeConverter()
         {
             this.DateTimeFormat = "yyyy-MM-ddTHH:mm:ss.fffZ";
+            this.DateTimeStyles = DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal;
         }
     }
 }

@@ -104,16 +104,23 @@ namespace JalvaRo.Network
                             }
                         }
 
-                        var resp = await _httpClient.GetAsync(uri);
-
-                        // remove the additional headers from the headers collection
-                        if (prev_headers != null)
+                        HttpResponseMessage resp;
+                        try
                         {
-                            // reset the default headers
-                            _httpClient.DefaultRequestHeaders.Clear();
-                            foreach (var header in prev_headers)
+                            resp = await _httpClient.GetAsync(uri);
+                        }
+                        finally
+                        {
+                            // remove the additional headers from the headers collection, also when
+                            // the request failed
+                            if (prev_headers != null)
                             {
-                                _httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
+                                // reset the default headers
+                                _httpClient.DefaultRequestHeaders.Clear();
+                                foreach (var header in prev_headers)
+                                {
+                                    _httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
+                                }
                             }
                         }
 

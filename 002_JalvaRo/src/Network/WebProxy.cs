@@ -7,14 +7,13 @@ namespace JalvaRo.Network
     /// </summary>
     class WebProxy : System.Net.IWebProxy
     {
-        private readonly string _proxy;
+        private readonly Uri _proxy;
 
         public WebProxy(string proxy)
         {
-            _proxy = proxy;
-            // new Uri throws UriFormatException unless the string is an absolute URI, so bad input
-            // fails at construction.
-            GetProxy(new Uri(proxy));
+            // The proxy is given as ip:port, or as a URI that names its scheme; new Uri throws
+            // UriFormatException for anything else, so bad input fails at construction.
+            _proxy = new Uri(proxy.Contains("://") ? proxy : "http://" + proxy);
         }
 
         public System.Net.ICredentials Credentials { get; set; }
@@ -23,14 +22,15 @@ namespace JalvaRo.Network
         {
             if (!string.IsNullOrWhiteSpace(destination.ToString()))
             {
-                return destination;
+                return _proxy;
             }
             return new Uri("");
         }
 
         public bool IsBypassed(Uri host)
         {
-            if (!string.IsNullOrWhiteSpace(host.ToString()))
+            // Only an empty host goes around the proxy.
+            if (string.IsNullOrWhiteSpace(host.ToString()))
             {
                 return true;
             }

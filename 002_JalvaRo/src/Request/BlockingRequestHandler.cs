@@ -34,7 +34,7 @@ namespace JalvaRo.Request
         {
             _client = client;
             _backo = backo;
-            _jsonSettings = new JsonSerializerSettings { DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ" };
+            _jsonSettings = new JsonSerializerSettings { DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ", DateTimeZoneHandling = DateTimeZoneHandling.Utc };
             
             Timeout = timeout;
 
@@ -45,7 +45,7 @@ namespace JalvaRo.Request
             var user_agent = Config.GetDefaultUserAgent();
 
             // Create the network performer
-            _networkPerformer = net_factory.GetNetworkPerformer(timeout: _client.Config.Timeout, userAgent: user_agent, null);
+            _networkPerformer = net_factory.GetNetworkPerformer(timeout: timeout, userAgent: user_agent, null);
         }
 
         /// <summary>
@@ -216,8 +216,8 @@ namespace JalvaRo.Request
         }
 
         /// <summary>
-        /// Retries until a 200, a non-retried 4xx, or the backoff reaching its maximum. The backoff
-        /// is then reset, so the next request starts from the minimum delay.
+        /// Retries until a 200, a non-retried 4xx or other status, or the backoff reaching its
+        /// maximum. The backoff is then reset, so the next request starts from the minimum delay.
         /// </summary>
         async Task<GPXTuple<bool, int>> PerformRequest(Batch batch, HTTPMethod hTTPMethod, Uri uri, byte[] requestData)
         {
@@ -281,6 +281,7 @@ namespace JalvaRo.Request
                     else
                     {
                         response = null;
+                        break;
                     }
                 }
 
