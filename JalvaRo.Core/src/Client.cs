@@ -169,12 +169,11 @@ namespace JalvaRo
                         // The same encryption object is shared by the live store and DiskCleanUp,
                         // so files written by one can be read by the other.
                         IStorageEncryption encryption = _config.DurableQueueEncryption ?? new StorageNoEncryption();
-                        const string cacheDirectory = "landaro_cache";
                         // A fresh GUID is added per client instance, so two clients sharing one
                         // DurableQueueDirectoryName write to separate folders. DiskCleanUp
-                        // receives this name, presumably to tell the live cache apart from other
-                        // caches in the directory.
-                        string cacheName = $"{cacheDirectory}_{Guid.NewGuid()}";
+                        // receives this name to tell the live cache apart from other caches in
+                        // the directory.
+                        string cacheName = $"{PXConstants.GPXCacheFileName}_{Guid.NewGuid()}";
                         store = new DiskStorage(_config.QueueLimit,Path.Combine(_config.DurableQueueDirectoryName,cacheName), encryption);
                         _diskCleanUp = new DiskCleanUp(_config.DurableQueueDirectoryName, InternalClient, encryption, batchFactory, cacheName);
                         _diskCleanUp.StartCleanUp();
@@ -702,7 +701,7 @@ namespace JalvaRo
                 JsonSettings = new JsonSerializerSettings();
                 // Use a nonstandard format that gets parsed by server; local times are turned to UTC
                 // to match its Z.
-                JsonSettings.DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ";
+                JsonSettings.DateFormatString = APIConstants.DateTimeFormat;
                 JsonSettings.DateTimeZoneHandling = DateTimeZoneHandling.Utc;
                 Monitor = new EngagementMonitor();
                 Monitor.OnEngagementEvent += client.ReportEngagementEvent;

@@ -271,11 +271,11 @@ namespace JalvaRo
                 {
                     switch (type)
                     {
-                        case "identify":
+                        case PXConstants.BaseActionIdentify:
                             return JsonConvert.DeserializeObject<Model.Identify>(stringAction);
-                        case "sessionInitialized":
+                        case PXConstants.BaseActionSessionInit:
                             return JsonConvert.DeserializeObject<Model.SessionInit>(stringAction);
-                        case "custom":
+                        case PXConstants.BaseActionCustom:
                             return JsonConvert.DeserializeObject<Model.Track>(stringAction);
                     }
                 }

@@ -128,7 +128,7 @@ namespace JalvaRo.Configuration
 
         private Uri GetUri()
         {
-            var uriBuilder = new UriBuilder(Client.GetHost() + "/rte/v1/desktop/config")
+            var uriBuilder = new UriBuilder(Client.GetHost() + APIConstants.API_Uri_Path_Config)
             {
                 Port = Client.Config.Port
             };

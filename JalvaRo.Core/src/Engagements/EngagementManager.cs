@@ -36,7 +36,7 @@ namespace JalvaRo.Engagements
                     Logger.Debug($"Number of events on queue after flush: {eventArgs.EventsCount}");
                     // Only asks for engagements when fewer than two events remain queued, ahead of
                     // the remote backlog threshold check.
-                    if (eventArgs.EventsCount < 2)
+                    if (eventArgs.EventsCount < PXConstants.ActionsOnQueueForPeak)
                     {
                         CheckForEngagements(eventArgs.EventsCount);
                     }
@@ -180,7 +180,7 @@ namespace JalvaRo.Engagements
         /// </summary>
         private Uri GetUri()
         {
-            var uriBuilder = new UriBuilder(_client.GetHost() + "/rte/v1/desktop/engagements/fetch")
+            var uriBuilder = new UriBuilder(_client.GetHost() + APIConstants.API_Uri_Fetch_Engagements)
             {
                 Port = _client.Config.Port
             };
@@ -193,7 +193,7 @@ namespace JalvaRo.Engagements
             {
                 globalContextSerialized = Newtonsoft.Json.JsonConvert.SerializeObject(globalContext, new Newtonsoft.Json.JsonSerializerSettings
                 {
-                    DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ",
+                    DateFormatString = APIConstants.DateTimeFormat,
                     DateTimeZoneHandling = Newtonsoft.Json.DateTimeZoneHandling.Utc
                 });
             }

@@ -47,11 +47,11 @@ namespace JalvaRo.Model
         {
             get
             {
-                return GetPayloadProperty<Dictionary<string, object>>("globalContext");
+                return GetPayloadProperty<Dictionary<string, object>>(APIConstants.Global_Context);
             }
             set
             {
-                AddPayloadProperty("globalContext", value);
+                AddPayloadProperty(APIConstants.Global_Context, value);
             }
         }
 

@@ -16,7 +16,7 @@ namespace JalvaRo.Model
         /// </summary>
         public DateTimeConverter()
         {
-            this.DateTimeFormat = "yyyy-MM-ddTHH:mm:ss.fffZ";
+            this.DateTimeFormat = APIConstants.DateTimeFormat;
             this.DateTimeStyles = DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal;
         }
     }

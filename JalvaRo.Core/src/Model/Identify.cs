@@ -13,11 +13,11 @@ namespace JalvaRo.Model
         {
             get
             {
-                return GetPayloadProperty<User>("user");
+                return GetPayloadProperty<User>(APIConstants.User);
             }
             set
             {
-                AddPayloadProperty("user", value);
+                AddPayloadProperty(APIConstants.User, value);
             }
         }
 
@@ -26,26 +26,22 @@ namespace JalvaRo.Model
         {
             get
             {
-                return GetPayloadProperty<Account>("account");
+                return GetPayloadProperty<Account>(APIConstants.Account);
             }
             set
             {
-                AddPayloadProperty("account", value);
+                AddPayloadProperty(APIConstants.Account, value);
             }
         }
 
-        /// <summary>
-        /// Setters use Add, so setting a property to a non-null value while its key is present
-        /// throws. Clear it with null first.
-        /// </summary>
-        internal Identify(string visitorId, User user, Account account = null) : base("identify", visitorId)
+        internal Identify(string visitorId, User user, Account account = null) : base(PXConstants.BaseActionIdentify, visitorId)
         {
             this.User = user;
             this.Account = account;
         }
 
         [JsonConstructor]
-        internal Identify(string visitorId, User user, OSInfo oSInfo, AppInfo appInfo, LibraryInfo libraryInfo, WindowInfo windowInfo, Account account = null) : base("identify", visitorId)
+        internal Identify(string visitorId, User user, OSInfo oSInfo, AppInfo appInfo, LibraryInfo libraryInfo, WindowInfo windowInfo, Account account = null) : base(PXConstants.BaseActionIdentify, visitorId)
         {
             this.User = user;
             this.Account = account;

@@ -13,7 +13,7 @@ namespace JalvaRo.Model
         [JsonIgnore]
         internal override bool IsInternal => true;
 
-        public SessionInit(string visitorId, string newSession) : base("sessionInitialized", visitorId)
+        public SessionInit(string visitorId, string newSession) : base(PXConstants.BaseActionSessionInit, visitorId)
         {
             this.SessionId = newSession;
         }

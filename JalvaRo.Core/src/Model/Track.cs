@@ -16,19 +16,19 @@ namespace JalvaRo.Model
         {
             // Reads from the payload on every access; setting either property overwrites the
             // matching payload key.
-            get => GetPayloadProperty<string>("customEventName");
-            set => AddPayloadProperty("customEventName", value);
+            get => GetPayloadProperty<string>(APIConstants.Custom_Event_Name);
+            set => AddPayloadProperty(APIConstants.Custom_Event_Name, value);
         }
 
         [JsonIgnore]
         public IDictionary<string, object> Properties
         {
-            get => GetPayloadProperty<IDictionary<string, object>>("customEventProperties");
-            set => AddPayloadProperty("customEventProperties", value);
+            get => GetPayloadProperty<IDictionary<string, object>>(APIConstants.Custom_Event_Properties);
+            set => AddPayloadProperty(APIConstants.Custom_Event_Properties, value);
 
         }
 
-        internal Track(string visitorId, string eventName, IDictionary<string, object> properties = null) : base("custom", visitorId)
+        internal Track(string visitorId, string eventName, IDictionary<string, object> properties = null) : base(PXConstants.BaseActionCustom, visitorId)
         {
             this.EventName = eventName;
             // A null dictionary becomes an empty one, so the payload always carries a properties

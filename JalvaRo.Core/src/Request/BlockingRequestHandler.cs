@@ -34,7 +34,7 @@ namespace JalvaRo.Request
         {
             _client = client;
             _backo = backo;
-            _jsonSettings = new JsonSerializerSettings { DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ", DateTimeZoneHandling = DateTimeZoneHandling.Utc };
+            _jsonSettings = new JsonSerializerSettings { DateFormatString = APIConstants.DateTimeFormat, DateTimeZoneHandling = DateTimeZoneHandling.Utc };
             
             Timeout = timeout;
 
@@ -85,7 +85,7 @@ namespace JalvaRo.Request
                         try
                         {
                             var httpMethod = HTTPMethod.POST;
-                            UriBuilder builder = new UriBuilder($"{_client.GetHost()}/rte/v1/desktop/track/bulk") { Port = _client.Config.Port };
+                            UriBuilder builder = new UriBuilder(_client.GetHost() + APIConstants.API_Uri_Path_Track_Bulk) { Port = _client.Config.Port };
                             // The send time and the client's id are stamped before serializing so
                             // the body carries them.
                             batch.SentAt = DateTimeExtension.NowInMilliSec();
@@ -160,7 +160,7 @@ namespace JalvaRo.Request
                                 }
                                 action.SentTimestamp = DateTimeExtension.NowInMilliSec();
 
-                                UriBuilder builder = new UriBuilder($"{orgId}/rte/v1/desktop/track") { Port = _client.Config.Port };
+                                UriBuilder builder = new UriBuilder(orgId + APIConstants.API_Uri_Path_Track) { Port = _client.Config.Port };
 
                                 var jsonBody = JsonConvert.SerializeObject(action, _jsonSettings);
 

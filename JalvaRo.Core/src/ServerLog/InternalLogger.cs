@@ -302,7 +302,7 @@ namespace JalvaRo.ServerLog
                         cutoff = Client.Config.DesktopContext.AppInfo.Name + "-" + Client.Config.DesktopContext.AppInfo.Version;
                     }
 
-                    var uri = Client.GetUri("/rte/v1/error/log");
+                    var uri = Client.GetUri(APIConstants.API_Uri_Server_Log);
                     var objectToSend = LogErrorMessage.CreateErrorMessage(Client?.WriteKey, message, Client?.Config?.DesktopContext, cutoff);
 
                     SendObject(uri, objectToSend);
@@ -330,7 +330,7 @@ namespace JalvaRo.ServerLog
                         if (!_consoleMessagesSent.Contains(errorType))
                         {
                             // The write key travels as the "p" query parameter.
-                            var uri = Client.GetUri("/rte/v1/activity/error", new Dictionary<string, object> { { "p", Client.WriteKey } });
+                            var uri = Client.GetUri(APIConstants.API_Uri_Admin_Console, new Dictionary<string, object> { { "p", Client.WriteKey } });
 
                             SendObject(
                                     uri,

@@ -149,7 +149,7 @@ namespace JalvaRo.WinForm
             {
                 // Reports before _engagement is cleared, so the event still carries the engagement
                 // identity.
-                Monitor?.ReportEngagementEvent(_engagement, "engagement_closed");
+                Monitor?.ReportEngagementEvent(_engagement, EngagementsType.ENGAGEMENT_CLOSED);
                 presentationBehavior?.Close();
                 _engagementShown = false;
                 _engagement = null;
@@ -397,7 +397,7 @@ namespace JalvaRo.WinForm
                                 _engagementShown = true;
                                 PerformActionOnMainThread(() =>
                                 {
-                                    Monitor?.ReportEngagementEvent(_engagement, "engagement_opened");
+                                    Monitor?.ReportEngagementEvent(_engagement, EngagementsType.ENGAGEMENT_OPENED);
                                 });
                             }
                             ResizeEngagementWindow(args);
@@ -504,7 +504,7 @@ namespace JalvaRo.WinForm
                             {
                                 {"link", link }
                             };
-                            Monitor?.ReportEngagementEvent(_engagement, "engagement_link", props);
+                            Monitor?.ReportEngagementEvent(_engagement, EngagementsType.ENGAGEMENT_LINK, props);
                         }
                         catch (Exception e)
                         {
