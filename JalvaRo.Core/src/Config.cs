@@ -111,7 +111,7 @@ namespace JalvaRo
             }
             _productId = productKey;
 
-            bool IsUUID = true;
+            bool NeedsNewUUID = true;
             try
             {
                 // The pattern is not anchored, so an id that contains a GUID-shaped run, in either
@@ -130,36 +130,36 @@ namespace JalvaRo
                     {
                         if (tokens.Length > 1)
                         {
-                            IsUUID = !productKey.Equals(tokens[1]);
+                            NeedsNewUUID = !productKey.Equals(tokens[1]);
                         }
 
-                        if (!IsUUID)
+                        if (!NeedsNewUUID)
                         {
-                            Match m1 = Regex.Match((String)tokens[0], UUID_REGEX, RegexOptions.IgnoreCase);
+                            Match m1 = Regex.Match(tokens[0], UUID_REGEX, RegexOptions.IgnoreCase);
                             if (!m1.Success)
                             {
-                                IsUUID = true;
+                                NeedsNewUUID = true;
                             }
                             else
                             {
-                                _visitorId = (String)tokens[0];
+                                _visitorId = tokens[0];
                             }
                         }
                     }
                 }
                 else
                 {
-                    IsUUID = false;
+                    NeedsNewUUID = false;
                 }
             }
             catch (Exception ex)
             {
-                // A null id or text that is not valid Base64 ends here with IsUUID still true, so
-                // a new GUID is generated.
+                // A null id or text that is not valid Base64 ends here with NeedsNewUUID still
+                // true, so a new GUID is generated.
                 Logger.Error("SetApiKey Error: " + ex.Message);
             }
 
-            if (IsUUID)
+            if (NeedsNewUUID)
             {
                 _visitorId = Guid.NewGuid().ToString();
             }

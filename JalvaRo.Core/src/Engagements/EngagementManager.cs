@@ -198,7 +198,7 @@ namespace JalvaRo.Engagements
                 });
             }
 
-            var dt = $"ai={_client.VeltefenID}" +
+            var query = $"ai={_client.VeltefenID}" +
                 $"&s={_client.SessionId}" +
                 $"&p={_client.WriteKey}" +
                 $"&pl={_client.Config?.DesktopContext?.OSInfo?.Platform}" +
@@ -217,7 +217,7 @@ namespace JalvaRo.Engagements
                 AddQueryParam("lin", _client.Config?.DesktopContext?.LibraryInfo?.Name) +
                 AddQueryParam("liv", _client.Config?.DesktopContext?.LibraryInfo?.Version) +
                 AddQueryParam("gcx", globalContextSerialized);
-            uriBuilder.Query = dt;
+            uriBuilder.Query = query;
 
             return uriBuilder.Uri;
         }

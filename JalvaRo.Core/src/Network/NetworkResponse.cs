@@ -73,8 +73,7 @@ namespace JalvaRo.Network
         {
             if (_responseStr == null && response != null)
             {
-                string responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                _responseStr = responseString;
+                _responseStr = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             }
             return _responseStr;
         }

@@ -149,7 +149,7 @@ namespace JalvaRo.Request
                             {
                                 var httpMethod = HTTPMethod.POST;
 
-                                string orgId = _client.GetHost();
+                                string host = _client.GetHost();
                                 // The client's id takes precedence over the message's own. If both
                                 // are empty, PXUserId is used.
                                 action.VeltefenId = (_client.VeltefenID ?? action.VeltefenId);
@@ -160,7 +160,7 @@ namespace JalvaRo.Request
                                 }
                                 action.SentTimestamp = DateTimeExtension.NowInMilliSec();
 
-                                UriBuilder builder = new UriBuilder(orgId + APIConstants.API_Uri_Path_Track) { Port = _client.Config.Port };
+                                UriBuilder builder = new UriBuilder(host + APIConstants.API_Uri_Path_Track) { Port = _client.Config.Port };
 
                                 var jsonBody = JsonConvert.SerializeObject(action, _jsonSettings);
 
@@ -219,7 +219,7 @@ namespace JalvaRo.Request
         /// Retries until a 200, a non-retried 4xx or other status, or the backoff reaching its
         /// maximum. The backoff is then reset, so the next request starts from the minimum delay.
         /// </summary>
-        async Task<GPXTuple<bool, int>> PerformRequest(Batch batch, HTTPMethod hTTPMethod, Uri uri, byte[] requestData)
+        async Task<GPXTuple<bool, int>> PerformRequest(Batch batch, HTTPMethod httpMethod, Uri uri, byte[] requestData)
         {
             try
             {
@@ -238,7 +238,7 @@ namespace JalvaRo.Request
                     INetworkResponse response = null;
                     try
                     {
-                        response = await _networkPerformer.PerformRequest(hTTPMethod, uri, _headers, requestData);
+                        response = await _networkPerformer.PerformRequest(httpMethod, uri, _headers, requestData);
                     }
                     catch (System.Exception e)
                     {
@@ -327,7 +327,6 @@ namespace JalvaRo.Request
             }
 
             // This block of code is take the messages from the original batch after the count of the valid batch.
-            var totalSize = dataLength;
             var halfCount = validBatch.batch.Count / 2;
             // At most six probes. diff halves each time, and the loop ends when it reaches 0.
             for (int i = 0, diff = halfCount; (i <= 5 && diff > 0); diff /= 2, ++i)
@@ -346,7 +345,6 @@ namespace JalvaRo.Request
                 {
                     validBatch = chunkedBatch;
                     validData = chunkedData;
-                    totalSize = chunkedDataLength;
                 }
             }
 

@@ -295,15 +295,15 @@ namespace JalvaRo.ServerLog
             {
                 if (IsEnabled() && ShouldSend() && !_logsMessagesSent.Contains(type))
                 {
-                    string cutoff = null;
+                    string appNameAndVersion = null;
                     if (Client?.Config?.DesktopContext?.AppInfo != null)
                     {
                         // For example, AppInfo Name "App" and Version "2.1" give "App-2.1".
-                        cutoff = Client.Config.DesktopContext.AppInfo.Name + "-" + Client.Config.DesktopContext.AppInfo.Version;
+                        appNameAndVersion = Client.Config.DesktopContext.AppInfo.Name + "-" + Client.Config.DesktopContext.AppInfo.Version;
                     }
 
                     var uri = Client.GetUri(APIConstants.API_Uri_Server_Log);
-                    var objectToSend = LogErrorMessage.CreateErrorMessage(Client?.WriteKey, message, Client?.Config?.DesktopContext, cutoff);
+                    var objectToSend = LogErrorMessage.CreateErrorMessage(Client?.WriteKey, message, Client?.Config?.DesktopContext, appNameAndVersion);
 
                     SendObject(uri, objectToSend);
 
