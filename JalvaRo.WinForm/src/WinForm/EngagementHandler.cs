@@ -633,7 +633,7 @@ namespace JalvaRo.WinForm
                             // The value is only parsed to test it; a string that is not a number
                             // falls back to centre, while a numeric string is a DPI-scaled pixel
                             // offset.
-                            var val = System.Convert.ToDouble(vPosition);
+                            System.Convert.ToDouble(vPosition);
 
                         }
                         catch
@@ -648,7 +648,7 @@ namespace JalvaRo.WinForm
                     {
                         try
                         {
-                            var val = System.Convert.ToDouble(hPosition);
+                            System.Convert.ToDouble(hPosition);
                         }
                         catch
                         {
